@@ -1,4 +1,3 @@
-using Heightmap_Editor.Map;
 using GameStateManagement;
 using Microsoft.Xna.Framework;
 
