@@ -480,11 +480,8 @@ namespace Heightmap_Editor
                     }
                 }
             }
-            // This checks the distance from the last triangle tested, not the closest hit. The
-            // return value can disagree with whether intersection was updated.
-            if (result > 0)
-                return true;
-            return false;
+            // A hit was recorded only if the distance has come down from infinity.
+            return distance < float.PositiveInfinity;
         }
         /// <summary>
         /// This is the Möller–Trumbore ray/triangle test. The weights stay unscaled by 1/det until
@@ -648,10 +645,15 @@ namespace Heightmap_Editor
             {
                 for (float j = -_selectorScale - 1; j <= _selectorScale + 1; j++)
                 {
-                    var chunk = GetChunk3((int)(i + _selectorPosition.X), (int)(j + _selectorPosition.Z));
-                    // This is the local vertex index inside the chunk from GetChunk3. It is
-                    // computed the same way in all three loops.
-                    int vertexpos = ((int)(i + _selectorPosition.X) - ((int)chunk.X * 64)) + ((((int)(j + _selectorPosition.Z) - ((int)chunk.Y * 64))) * 65);
+                    int x = (int)(i + _selectorPosition.X), y = (int)(j + _selectorPosition.Z);
+                    var chunk = GetChunk3(x, y);
+                    // Points off the map are skipped: GetChunk3 gives -1 past the far edges, and
+                    // x < 0 or y > 0 truncate into chunk 0.
+                    if (chunk.Z < 0 || x < 0 || y > 0) continue;
+                    // This is the local vertex index inside the chunk from GetChunk3, with the row
+                    // from the negated Z as in GetVerticesAround. It is computed the same way in
+                    // all three loops.
+                    int vertexpos = (x - ((int)chunk.X * 64)) + ((-y - ((int)chunk.Y * 64)) * 65);
                     _vertexChunks[(int)chunk.Z][vertexpos].Normal = new Vector3(0, 0, 0);
                 }
             }
@@ -660,8 +662,10 @@ namespace Heightmap_Editor
             {
                 for (float j = -_selectorScale - 2; j < _selectorScale + 2; j++)
                 {
-                    var chunk = GetChunk3((int)(i + _selectorPosition.X), (int)(j + _selectorPosition.Z));
-                    int vertexpos = ((int)(i + _selectorPosition.X) - ((int)chunk.X * 64)) + ((((int)(j + _selectorPosition.Z) - ((int)chunk.Y * 64))) * 65);
+                    int x = (int)(i + _selectorPosition.X), y = (int)(j + _selectorPosition.Z);
+                    var chunk = GetChunk3(x, y);
+                    if (chunk.Z < 0 || x < 0 || y > 0) continue;
+                    int vertexpos = (x - ((int)chunk.X * 64)) + ((-y - ((int)chunk.Y * 64)) * 65);
                 }
             }
 
@@ -669,8 +673,10 @@ namespace Heightmap_Editor
             {
                 for (float j = -_selectorScale - 1; j <= _selectorScale + 1; j++)
                 {
-                    var chunk = GetChunk3((int)(i + _selectorPosition.X), (int)(j + _selectorPosition.Z));
-                    int vertexpos = ((int)(i + _selectorPosition.X) - ((int)chunk.X * 64)) + ((((int)(j + _selectorPosition.Z) - ((int)chunk.Y * 64))) * 65);
+                    int x = (int)(i + _selectorPosition.X), y = (int)(j + _selectorPosition.Z);
+                    var chunk = GetChunk3(x, y);
+                    if (chunk.Z < 0 || x < 0 || y > 0) continue;
+                    int vertexpos = (x - ((int)chunk.X * 64)) + ((-y - ((int)chunk.Y * 64)) * 65);
                     _vertexChunks[(int)chunk.Z][vertexpos].Normal.Normalize();
                 }
             }
