@@ -555,9 +555,9 @@ namespace Heightmap_Editor
             // negated before dividing: z = -130 falls in chunk row 2.
             int chunkX = x / 64;
             int chunkY = -y / 64;
-            // An index beyond the array is clamped to the last column or row, so the camera on the
-            // far edge (x = width*64) maps to a valid chunk.
-            if ((chunkX + (chunkY * _terrainWidth)) < _vertexChunks.Length) return chunkX + (chunkY * _terrainWidth);
+            // A column or row beyond the grid is clamped to the last one, so the camera on the far
+            // edge (x = width*64) maps to the chunk at that edge.
+            if (chunkX < _terrainWidth && chunkY < _terrainHeight) return chunkX + (chunkY * _terrainWidth);
             else
             {
                 if (chunkX > _terrainWidth - 1) chunkX = _terrainWidth - 1;
@@ -959,7 +959,10 @@ namespace Heightmap_Editor
             Wireframe();
             // The unit ring is scaled by the brush radius and moved to the picked point, so it
             // outlines the area the brush affects.
-            _effect.Parameters["World"].SetValue(_selectorWorld);
+            lock (_getTriangleLock)
+            {
+                _effect.Parameters["World"].SetValue(_selectorWorld);
+            }
             foreach (EffectPass pass in _effect.CurrentTechnique.Passes)
             {
                 pass.Apply();

@@ -114,6 +114,13 @@ namespace Heightmap_Editor.Tests
                 _fixture.WaitFor(() => Lowest() < -0.5f, "ground lowered");
                 _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.RightTrigger, short.MinValue));
 
+                // Panned to the far corner, the brush reaches past two edges of the map.
+                _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.LeftX, short.MinValue));
+                _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.LeftY, short.MaxValue));
+                _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.LeftTrigger, short.MaxValue));
+                _fixture.WaitFor(() => _editor.VertexChunks[3][63 * 65 + 63].Position.Y > 0.5f, "ground raised at the corner");
+                _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.LeftTrigger, short.MinValue));
+
                 // F4 returns to the keyboard.
                 EditorFixture.Xdotool("search", "--name", "Heightmap Editor", "windowfocus", "--sync", "keydown", "F4");
                 _fixture.WaitFor(() => !_editor.UseGamepad, "keyboard mode");
@@ -130,7 +137,7 @@ namespace Heightmap_Editor.Tests
         /// </summary>
         sealed class VirtualGamePad : IDisposable
         {
-            public const int LeftTrigger = 4, RightTrigger = 5, LeftStick = 7;
+            public const int LeftX = 0, LeftY = 1, LeftTrigger = 4, RightTrigger = 5, LeftStick = 7;
 
             delegate int AttachVirtual(int type, int axes, int buttons, int hats);
             delegate IntPtr Open(int deviceIndex);
