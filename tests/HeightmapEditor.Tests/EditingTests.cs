@@ -114,7 +114,8 @@ namespace Heightmap_Editor.Tests
                 _fixture.WaitFor(() => Lowest() < -0.5f, "ground lowered");
                 _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.RightTrigger, short.MinValue));
 
-                // Panned to the far corner, the brush reaches past two edges of the map.
+                // Panned to the far corner, the brush reaches past two edges of the map. The vertex
+                // checked is (127, -127), one step inside the corner.
                 _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.LeftX, short.MinValue));
                 _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.LeftY, short.MaxValue));
                 _fixture.Invoke(() => pad.SetAxis(VirtualGamePad.LeftTrigger, short.MaxValue));
