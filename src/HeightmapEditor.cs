@@ -299,7 +299,7 @@ namespace Heightmap_Editor
                 for (int xx = x1; xx <= x2; xx++)
                     for (int yy = -y1; yy >= -y2; yy--)
                     {
-                        Vector3 chunkPosition = GetChunk3(xx, yy);
+                        Vector3 chunkPosition = GetChunkPosition(xx, yy);
                         // Vertices more than one chunk (64 units) inside the recolored band turn
                         // green when enabled. The ring of chunks at the band edge turns yellow.
                         bool nolod = xx > x1 + 64 && xx < x2 - 64 && (yy < -y1 - 64 && yy > -y2 + 64);
@@ -413,7 +413,7 @@ namespace Heightmap_Editor
             PickTriangleThread(new Vector2(_graphics.PreferredBackBufferWidth / 2, _graphics.PreferredBackBufferHeight / 2));
         }
 
-        //Kayboard Thread
+        //Keyboard Thread
         private void PickKeyboardTriangleThread()
         {
             PickTriangleThread(new Vector2(_mouse_current.X, _mouse_current.Y));
@@ -429,12 +429,12 @@ namespace Heightmap_Editor
             // These are the camera's chunk and its eight grid neighbours. Indices outside the grid
             // are skipped in PickedTriangle. Neighbours on the left or right edge can wrap to the
             // opposite side of the previous or next row.
-            List<int> chechchank = new List<int> { _currentChunk - 1, _currentChunk, _currentChunk + 1, _currentChunk - _terrainWidth - 1, _currentChunk - _terrainWidth, _currentChunk - _terrainWidth + 1, _currentChunk + _terrainWidth - 1, _currentChunk + _terrainWidth, _currentChunk + _terrainWidth + 1 };
+            List<int> pickChunks = new List<int> { _currentChunk - 1, _currentChunk, _currentChunk + 1, _currentChunk - _terrainWidth - 1, _currentChunk - _terrainWidth, _currentChunk - _terrainWidth + 1, _currentChunk + _terrainWidth - 1, _currentChunk + _terrainWidth, _currentChunk + _terrainWidth + 1 };
             // The lock keeps the selector position, the matrix and the point list consistent with
             // each other. A new picking thread is started every frame, so several may overlap.
             lock (_getTriangleLock)
             {
-                PickedTriangle(cursorRay, ref _selectorPosition, out minDist, chechchank);
+                PickedTriangle(cursorRay, ref _selectorPosition, out minDist, pickChunks);
                 // set selector any distance
                 _selectorWorld = Matrix.CreateScale(SelectorScale)
                      * Matrix.CreateTranslation(_selectorPosition);
@@ -569,7 +569,7 @@ namespace Heightmap_Editor
         /// The result packs (chunk column, chunk row, linear index). Out-of-range input returns
         /// (-1, -1, -1), and callers must check Z before indexing.
         /// </summary>
-        private Vector3 GetChunk3(int x, int y)
+        private Vector3 GetChunkPosition(int x, int y)
         {
             int chunkX = x / 64;
             int chunkY = -y / 64;
@@ -585,24 +585,24 @@ namespace Heightmap_Editor
         /// </summary>
         private IEnumerable<Vector3> GetOverlappingPoints(Vector4 sourceposition, float distanceparameter)
         {
-            bool yyy = false;
-            bool xxx = false;
+            bool hasLeftNeighbour = false;
+            bool hasUpperNeighbour = false;
             int chunk = (int)sourceposition.Z + ((int)sourceposition.W * _terrainWidth);
             if (sourceposition.Z > 0 && sourceposition.X == 0)
             {
                 // The left neighbour holds this vertex in its last column: index 64 + y * 65.
                 yield return new Vector3(chunk - 1, 64 + sourceposition.Y * 65, distanceparameter);
-                yyy = true;
+                hasLeftNeighbour = true;
             }
             if (sourceposition.W > 0 && sourceposition.Y == 0)
             {
                 // The upper neighbour holds this vertex in its last row: index x + 64 * 65.
                 yield return new Vector3(chunk - _terrainWidth, sourceposition.X + 64 * 65, distanceparameter);
-                xxx = true;
+                hasUpperNeighbour = true;
             }
             // A corner vertex is also shared with the diagonal chunk, at index 64 * 65 + 64 =
             // 4224, which is its last vertex.
-            if (yyy && xxx) yield return new Vector3(chunk - (_terrainWidth + 1), 64 * 65 + 64, distanceparameter);
+            if (hasLeftNeighbour && hasUpperNeighbour) yield return new Vector3(chunk - (_terrainWidth + 1), 64 * 65 + 64, distanceparameter);
         }
         private List<Vector3> GetVerticesAround(Vector2 position, float radius)
         {
@@ -622,7 +622,7 @@ namespace Heightmap_Editor
                     // the centre and 0 at the rim. With radius 5, a point 2 units out moves at 0.6
                     // of full speed.
                     float distanceparameter = (float)System.Math.Sqrt((double)((x - position.X) * (x - position.X) + ((y - position.Y) * (y - position.Y))));
-                    Vector3 chunkpos = GetChunk3(x, y); //x2, y2, chunk
+                    Vector3 chunkpos = GetChunkPosition(x, y); //x2, y2, chunk
                     if (chunkpos.Z < 0 || chunkpos.Z >= _terrainWidth * _terrainHeight) continue;
                     Vector2 local = new Vector2(x - (chunkpos.X * 64f), -y - (chunkpos.Y * 64f));
                     Vector3 localres = new Vector3(chunkpos.Z, local.X + local.Y * 65, distanceparameter);
@@ -646,13 +646,13 @@ namespace Heightmap_Editor
                 for (float j = -_selectorScale - 1; j <= _selectorScale + 1; j++)
                 {
                     int x = (int)(i + _selectorPosition.X), y = (int)(j + _selectorPosition.Z);
-                    var chunk = GetChunk3(x, y);
-                    // Points off the map are skipped: GetChunk3 gives -1 past the far edges, and
-                    // x < 0 or y > 0 truncate into chunk 0.
+                    var chunk = GetChunkPosition(x, y);
+                    // Points off the map are skipped: GetChunkPosition gives -1 past the far
+                    // edges, and x < 0 or y > 0 truncate into chunk 0.
                     if (chunk.Z < 0 || x < 0 || y > 0) continue;
-                    // This is the local vertex index inside the chunk from GetChunk3, with the row
-                    // from the negated Z as in GetVerticesAround. It is computed the same way in
-                    // all three loops.
+                    // This is the local vertex index inside the chunk from GetChunkPosition, with
+                    // the row from the negated Z as in GetVerticesAround. It is computed the same
+                    // way in all three loops.
                     int vertexpos = (x - ((int)chunk.X * 64)) + ((-y - ((int)chunk.Y * 64)) * 65);
                     _vertexChunks[(int)chunk.Z][vertexpos].Normal = new Vector3(0, 0, 0);
                 }
@@ -663,7 +663,7 @@ namespace Heightmap_Editor
                 for (float j = -_selectorScale - 2; j < _selectorScale + 2; j++)
                 {
                     int x = (int)(i + _selectorPosition.X), y = (int)(j + _selectorPosition.Z);
-                    var chunk = GetChunk3(x, y);
+                    var chunk = GetChunkPosition(x, y);
                     if (chunk.Z < 0 || x < 0 || y > 0) continue;
                     int vertexpos = (x - ((int)chunk.X * 64)) + ((-y - ((int)chunk.Y * 64)) * 65);
                 }
@@ -674,7 +674,7 @@ namespace Heightmap_Editor
                 for (float j = -_selectorScale - 1; j <= _selectorScale + 1; j++)
                 {
                     int x = (int)(i + _selectorPosition.X), y = (int)(j + _selectorPosition.Z);
-                    var chunk = GetChunk3(x, y);
+                    var chunk = GetChunkPosition(x, y);
                     if (chunk.Z < 0 || x < 0 || y > 0) continue;
                     int vertexpos = (x - ((int)chunk.X * 64)) + ((-y - ((int)chunk.Y * 64)) * 65);
                     _vertexChunks[(int)chunk.Z][vertexpos].Normal.Normalize();
@@ -994,6 +994,6 @@ namespace Heightmap_Editor
             
             base.Draw(gameTime);
         }
-        #endregion Addition methods region
+        #endregion Input, Update and Draw
     }
 }

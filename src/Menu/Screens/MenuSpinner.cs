@@ -14,19 +14,19 @@ namespace Heightmap_Editor.Menu.Screens
             set { _selection = value; }
         }
         int _selection = 0;
-        string _basistext = "";
+        string _baseText = "";
 
         public MenuSpinner(string text, int selection)
             : base(text + selection)
         {
-            _basistext = text;
+            _baseText = text;
             Selection = selection;
         }
 
         public void Increase()
         {
             ++_selection;
-            Text = _basistext + _selection;
+            Text = _baseText + _selection;
         }
 
         public void Decrease()
@@ -34,7 +34,7 @@ namespace Heightmap_Editor.Menu.Screens
             // Never goes below 1, though Increase has no upper bound.
             if (_selection > 1)
                 --_selection;
-            Text = _basistext + _selection;
+            Text = _baseText + _selection;
         }
 
     }
