@@ -144,7 +144,7 @@ namespace Heightmap_Editor
         public HeightmapEditor()
         {
             UseGamepad = false;
-            this.SelectorScale = 5f;
+            SelectorScale = 5f;
             _graphics = new GraphicsDeviceManager(this);
             Content.RootDirectory = "Content";
             _keyboard_current = Keyboard.GetState();
@@ -575,7 +575,7 @@ namespace Heightmap_Editor
             int chunkY = -y / 64;
             // Only the upper bounds are checked. Negative columns or rows from truncation near
             // zero pass through.
-            if (chunkX < _terrainWidth && chunkY < _terrainHeight) return new Vector3((float)chunkX, (float)chunkY, (float)(chunkX + (chunkY * _terrainWidth)));
+            if (chunkX < _terrainWidth && chunkY < _terrainHeight) return new Vector3(chunkX, chunkY, chunkX + (chunkY * _terrainWidth));
             else return new Vector3(-1, -1, -1);
         }
         /// <summary>
@@ -617,11 +617,11 @@ namespace Heightmap_Editor
                     if (x < 0 || x > _terrainWidth * 64) continue;
                     // The disc test keeps only points whose normalized distance is at most 1, so
                     // corners of the square are dropped.
-                    if ((System.Math.Pow(((y) - position.Y) / radius, 2) + System.Math.Pow(((x) - position.X) / radius, 2)) > 1) continue;
+                    if ((Math.Pow(((y) - position.Y) / radius, 2) + Math.Pow(((x) - position.X) / radius, 2)) > 1) continue;
                     // This distance drives the brush falloff: (radius - distance) / radius is 1 at
                     // the centre and 0 at the rim. With radius 5, a point 2 units out moves at 0.6
                     // of full speed.
-                    float distanceparameter = (float)System.Math.Sqrt((double)((x - position.X) * (x - position.X) + ((y - position.Y) * (y - position.Y))));
+                    float distanceparameter = (float)Math.Sqrt((x - position.X) * (x - position.X) + ((y - position.Y) * (y - position.Y)));
                     Vector3 chunkpos = GetChunkPosition(x, y); //x2, y2, chunk
                     if (chunkpos.Z < 0 || chunkpos.Z >= _terrainWidth * _terrainHeight) continue;
                     Vector2 local = new Vector2(x - (chunkpos.X * 64f), -y - (chunkpos.Y * 64f));
@@ -758,11 +758,10 @@ namespace Heightmap_Editor
                     {
                         foreach (Vector3 point in _selectorPoints)
                         {
-                            Vector3 p = point;
                             // p packs (chunk index, vertex index, distance from the centre). The
                             // brush centre rises at 8 units per second at full trigger, and the
                             // rim barely moves.
-                            _vertexChunks[(int)p.X][(int)p.Y].Position.Y += (_selectorScale - p.Z) / _selectorScale
+                            _vertexChunks[(int)point.X][(int)point.Y].Position.Y += (_selectorScale - point.Z) / _selectorScale
                                     * (
 
                                             _gamepad_current.Triggers.Left
@@ -777,8 +776,7 @@ namespace Heightmap_Editor
                     {
                         foreach (Vector3 point in _selectorPoints)
                         {
-                            Vector3 p = point;
-                            _vertexChunks[(int)p.X][(int)p.Y].Position.Y -= (((float)_selectorScale - p.Z)) / _selectorScale
+                            _vertexChunks[(int)point.X][(int)point.Y].Position.Y -= (_selectorScale - point.Z) / _selectorScale
                                     * (
                                             _gamepad_current.Triggers.Right
                                             * (float)gameTime.ElapsedGameTime.TotalSeconds
@@ -840,8 +838,7 @@ namespace Heightmap_Editor
                     {
                         foreach (Vector3 point in _selectorPoints)
                         {
-                            Vector3 p = point;
-                            _vertexChunks[(int)p.X][(int)p.Y].Position.Y += (_selectorScale - p.Z) / _selectorScale
+                            _vertexChunks[(int)point.X][(int)point.Y].Position.Y += (_selectorScale - point.Z) / _selectorScale
                             * ((float)gameTime.ElapsedGameTime.TotalSeconds * 8);
                         }
                     }
@@ -849,8 +846,7 @@ namespace Heightmap_Editor
                     {
                         foreach (Vector3 point in _selectorPoints)
                         {
-                            Vector3 p = point;
-                            _vertexChunks[(int)p.X][(int)p.Y].Position.Y -= (((float)_selectorScale - p.Z)) / _selectorScale
+                            _vertexChunks[(int)point.X][(int)point.Y].Position.Y -= (_selectorScale - point.Z) / _selectorScale
                                 * ((float)gameTime.ElapsedGameTime.TotalSeconds * 8);
                         }
                     }
@@ -900,15 +896,15 @@ namespace Heightmap_Editor
                 {
                     int chunkpos = _currentChunk + (_terrainWidth * x) + y;
                     if (chunkpos >= 0 && chunkpos < _vertexChunks.Length)
-                        _drawnchunks.Add(_currentChunk + (_terrainWidth * x) + y);
+                        _drawnchunks.Add(chunkpos);
                 }
             }
             #endregion Draw Selection
 
             // The input mode switches on any frame, even while a menu is open. Pressing the left
             // stick selects the gamepad and F4 returns to the keyboard.
-            if (Microsoft.Xna.Framework.Input.GamePad.GetState(PlayerIndex.One).Buttons.LeftStick == ButtonState.Pressed) UseGamepad = true;
-            else if (Microsoft.Xna.Framework.Input.Keyboard.GetState().IsKeyDown(Keys.F4)) UseGamepad = false;
+            if (GamePad.GetState(PlayerIndex.One).Buttons.LeftStick == ButtonState.Pressed) UseGamepad = true;
+            else if (Keyboard.GetState().IsKeyDown(Keys.F4)) UseGamepad = false;
             
             base.Update(gameTime);
         }
