@@ -73,7 +73,6 @@ namespace Heightmap_Editor.Menu.Screens
         {
             // Draw the selected entry in yellow, otherwise white.
             Color color = isSelected ? Color.Yellow : Color.White;
-            double time = gameTime.TotalGameTime.TotalSeconds;
 
             float scale = 1;
 
