@@ -758,9 +758,9 @@ namespace Heightmap_Editor
                     {
                         foreach (Vector3 point in _selectorPoints)
                         {
-                            // p packs (chunk index, vertex index, distance from the centre). The
-                            // brush centre rises at 8 units per second at full trigger, and the
-                            // rim barely moves.
+                            // point packs (chunk index, vertex index, distance from the centre).
+                            // The brush centre rises at 8 units per second at full trigger, and
+                            // the rim barely moves.
                             _vertexChunks[(int)point.X][(int)point.Y].Position.Y += (_selectorScale - point.Z) / _selectorScale
                                     * (
 
